@@ -164,7 +164,10 @@ namespace CastAppInfoManager
             // Get the build number
             public int GetCastBuildNo()
             {
-                // Not lazy: this stays -1 until some other getter or ReadCwbin has read cw.bin.
+                if (!_cwbinWasRead)
+                {
+                    ReadCwbin();
+                }
                 return _buildNumber;
             }
 
@@ -319,10 +322,9 @@ namespace CastAppInfoManager
                         throw new Exception("Failure to decode cw.bin data");
                     }
 
-                    // The greedy ".*" means only the last digit before the first dot becomes the
-                    // major, so "Release 10.2.3 ( Build 45 )" yields major 0 and
-                    // VersionInformation throws "Major is mandatory".
-                    Match matchingVersions = Regex.Match(values[0], ".*([0-9]+)\\.([0-9]+)\\.([0-9]+) \\( Build ([0-9]+) \\)");
+                    // The leading ".*?" takes the fewest characters, so the whole number before
+                    // the first dot is the major: "Release 10.2.3 ( Build 45 )" yields 10.
+                    Match matchingVersions = Regex.Match(values[0], ".*?([0-9]+)\\.([0-9]+)\\.([0-9]+) \\( Build ([0-9]+) \\)");
                     if (!matchingVersions.Success)
                     {
                         throw new Exception("Failed to extract version information from version string");

@@ -100,7 +100,7 @@ namespace Ini
 
       				// Strips one pair of matching outer quotes; a value that is just one quote
       				// character is left as is.
-      				if(value.StartsWith("\"") && value.EndsWith("\"") || value.StartsWith("'") && value.EndsWith("'")) // Remove quotes
+      				if(value.Length > 1 && (value.StartsWith("\"") && value.EndsWith("\"") || value.StartsWith("'") && value.EndsWith("'"))) // Remove quotes
         				value = value.Substring(1, value.Length - 2);
 
       				// On duplicate keys the first value wins; the exception from Add is swallowed.
