@@ -13,7 +13,7 @@ namespace CastAppInfoManager
 
             public static readonly Precision Major = new MajorPrecision();
             public static readonly Precision Minor = new MinorPrecision();
-            public static readonly Precision Maintenance = new MainenancePrecision();
+            public static readonly Precision Maintenance = new MaintenancePrecision();
             public static readonly Precision Build = new BuildPrecision();
 
             public static IEnumerable<Precision> Values
@@ -68,7 +68,7 @@ namespace CastAppInfoManager
                 }
             }
 
-            private class MainenancePrecision : Precision
+            private class MaintenancePrecision : Precision
             {
                 internal override int GetValue(VersionInformation v)
                 {
