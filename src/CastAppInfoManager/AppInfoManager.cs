@@ -75,7 +75,7 @@ namespace CastAppInfoManager
             private string _productTitleVersionString;
 
             // The product build number
-            private int _buildNumber = -1;
+            private int _buildNumber = VersionInformation.UndefinedNumber;
 
             // The product version
             private VersionInformation _productVersion;
@@ -340,9 +340,9 @@ namespace CastAppInfoManager
                     _productVersionString = values[0];
                     _productTitleVersionString = values[1];
 
-                    // Build is stored as -1 here even though the build number was parsed; it is
+                    // Build is left undefined here even though the build number was parsed; it is
                     // kept separately in _buildNumber.
-                    _productVersion = new VersionInformation(major, minor, maintenance, -1);
+                    _productVersion = new VersionInformation(major, minor, maintenance, VersionInformation.UndefinedNumber);
                 }
                 catch (IOException e)
                 {
