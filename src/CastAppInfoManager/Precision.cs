@@ -31,9 +31,7 @@ namespace CastAppInfoManager
 
             public int compare(VersionInformation vi1, VersionInformation vi2)
             {
-                int pi1 = GetValue(vi1);
-                int pi2 = GetValue(vi2);
-                return compare(pi1, pi2);
+                return compare(GetValue(vi1), GetValue(vi2));
             }
 
             /// <summary>
