@@ -511,10 +511,10 @@ namespace CastAppInfoManager
 
                 // Before Vista the all users data folder sits under "Application Data"; from Vista
                 // on it sits right under %ALLUSERSPROFILE%.
-                string tmpAllUsersDir = IsWinVistaOrHigher ? sep : sep + "Application Data" + sep;
+                string allUsersSubDir = IsWinVistaOrHigher ? sep : sep + "Application Data" + sep;
                 string defaultCastInstallationCommonUnversionedDir = "%CommonProgramFiles%" + sep + "CAST" + sep + "CAST" + sep;
                 string defaultCastInstallationCommonDir = "%CommonProgramFiles%" + sep + "CAST" + sep + "CAST" + sep + "$CAST_MAJOR_VERSION$.$CAST_MINOR_VERSION$" + sep;
-                string defaultCastDataAllUsersDir = "%ALLUSERSPROFILE%" + tmpAllUsersDir + "CAST" + sep + "CAST" + sep + "$CAST_MAJOR_VERSION$.$CAST_MINOR_VERSION$" + sep;
+                string defaultCastDataAllUsersDir = "%ALLUSERSPROFILE%" + allUsersSubDir + "CAST" + sep + "CAST" + sep + "$CAST_MAJOR_VERSION$.$CAST_MINOR_VERSION$" + sep;
                 // Unlike the all users data folder, the extensions default keeps "Application
                 // Data" on every Windows version.
                 string defaultCastExtensionsDir = "%ALLUSERSPROFILE%" + sep + "Application Data" + sep + "CAST" + sep + "CAST" + sep + "Extensions" + sep;
